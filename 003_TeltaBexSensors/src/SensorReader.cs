@@ -335,7 +335,7 @@ namespace TeltaBex.Sensors
         private sealed class AmdLog : IDisposable
         {
             private const string PinnedHash =
-                "500fb11d872bde12450194e606d77e8d9605e6f5f51aa592b47917f88d2f1449";
+                "20914f6813891675f21695a7ea17e3be812d8933433baf7a05eb0784518aa03a";
             private readonly string target; private IDisposable reader;
             private MethodInfo read; private string error;
             internal AmdLog(string pci)
