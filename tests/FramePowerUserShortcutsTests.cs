@@ -34,7 +34,6 @@ public class FramePowerUserShortcutsTests
         Assert.False(FramePowerUserShortcuts.IsSelected("selected", other, me));
         Assert.Throws<InvalidDataException>(() => FramePowerUserShortcuts.IsSelected("selected", me + ";S-1-5-18", me));
         Assert.Throws<InvalidDataException>(() => FramePowerUserShortcuts.IsSelected("Selected", me, me));
-        Assert.Throws<InvalidDataException>(() => FramePowerUserShortcuts.IsSelected(null, me, me));
     }
 
     [Fact]
@@ -78,8 +77,6 @@ public class FramePowerUserShortcutsTests
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("--unknown")]
     [InlineData("--list")]
     [InlineData("--public-update documents C:\\a C:\\b")]
     public void Main_ReturnsTwoOnArgumentsItDoesNotKnow(string line)

@@ -81,8 +81,8 @@ public class TeltaBexSensorsTests
         Assert.Empty(first["gpus"]);
         Assert.Empty(first["errors"]);
         Assert.Equal("CPU Vcore 1.25", Readings(first["board_vcore"], "sensor_name", "value"));
-        Assert.Equal("/lpc/0/fan/0 1200 True True,/lpc/0/fan/1 0 True False",
-            Readings(first["board_fans"], "sensor_id", "value", "activity_reported", "traction_confirmed").Split(new[] { ",/ec" }, StringSplitOptions.None)[0]);
+        Assert.StartsWith("/lpc/0/fan/0 1200 True True,/lpc/0/fan/1 0 True False",
+            Readings(first["board_fans"], "sensor_id", "value", "activity_reported", "traction_confirmed"));
         Assert.StartsWith("/lpc/0/fan/0  True True,/lpc/0/fan/1 0 True False,/ec/0/fan/0 900",
             Readings(samples.Last()["board_fans"], "sensor_id", "value", "activity_reported", "traction_confirmed"));
         Assert.Equal("read", first["initialization"]["dram_status"]);
