@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware
 {
-    public enum HardwareType { Motherboard, SuperIO, Cpu, GpuNvidia, GpuAmd, GpuIntel, EmbeddedController }
+    public enum HardwareType { Motherboard, SuperIO, Cpu, GpuNvidia, GpuAmd, EmbeddedController }
 
     public enum SensorType { Voltage, Clock, Temperature, Power, Fan, Control }
 
