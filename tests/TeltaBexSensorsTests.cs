@@ -12,7 +12,7 @@ public class TeltaBexSensorsTests
     static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
     const string Pnp = @"PCI\VEN_1002&DEV_73BF\6&1A2B&0&0019";
-    const string Smn = "{'0x50DF0': 0, '0x50000': 1, '0x50008': 0, '0x50200': 1025, '0x50204': 302920720, '0x50208': 1179648, " +
+    const string Smn = "{'0x50DF0': 0, '0x50000': 1, '0x50008': 0, '0x50200': 1078, '0x50204': 302920720, '0x50208': 1179706, " +
         "'0x150DF0': 524288, '0x150000': 1, '0x150008': 0}";
 
     static string AmdHost(string smn)
@@ -88,7 +88,7 @@ public class TeltaBexSensorsTests
         Assert.Equal("read", first["initialization"]["dram_status"]);
         Assert.Equal("ready", first["initialization"]["stage"]);
         Assert.Equal("vermeer_ddr4_v1", first["active_dram"]["schema"]);
-        Assert.Equal("0 16 14 18 18 52 2 1",
+        Assert.Equal("0 16 14 18 18 58 1 2",
             Readings(first["active_dram"]["slots"], "channel", "cl", "cwl", "rcd", "rp", "rc", "gear", "command_rate"));
     }
 

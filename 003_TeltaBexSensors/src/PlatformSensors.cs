@@ -217,9 +217,9 @@ namespace TeltaBex.Sensors
                         cwl = (timing >> 16) & 0x3F,
                         rcd = (timing >> 24) & 0x3F,
                         rp = (timing2 >> 16) & 0x3F,
-                        rc = (timing >> 8) & 0x7F,
-                        gear = 1U + ((config >> 10) & 1),
-                        command_rate = config & 0x7F
+                        rc = timing2 & 0xFF,
+                        gear = 1U + ((config >> 11) & 1),
+                        command_rate = 1U + ((config >> 10) & 1)
                     });
                 }
             initialization["dram_status"] = slots.Count == 0 ? "no_active_channel" : "read";
