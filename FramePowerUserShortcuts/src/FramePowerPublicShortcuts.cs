@@ -27,11 +27,12 @@ internal static class FramePowerPublicShortcuts
     }
     static Info Check(SafeFileHandle handle, bool directory)
     {
-        Info i; bool ok = GetFileInformationByHandle(handle, out i);
-        if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
-        // Attribute 1024 is a reparse point and 16 is a directory. A file must also have exactly
-        // one link, so a hard link to some other file is refused.
-        if ((i.Attr & 1024) != 0 || ((i.Attr & 16) == 0) == directory || (!directory && i.Links != 1))
+        Info i;
+        if (!GetFileInformationByHandle(handle, out i)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        // A reparse point is refused, and so is a file where a directory is expected or the other
+        // way round. A file must also have exactly one link, so a hard link to some other file is
+        // refused.
+        if ((i.Attr & FileAttributes.ReparsePoint) != 0 || ((i.Attr & FileAttributes.Directory) == 0) == directory || (!directory && i.Links != 1))
             throw new IOException("Expected a regular, unlinked Windows shortcut or directory.");
         return i;
     }
@@ -41,17 +42,17 @@ internal static class FramePowerPublicShortcuts
         // This builds FILE_RENAME_INFO: a flag padded to pointer size, then the root handle, then
         // the name length. With 8-byte pointers the length sits at offset 16 and the name at 20;
         // with 4-byte pointers they sit at 8 and 12.
-        int pointer = IntPtr.Size * 2, hardLink = pointer + 4;
+        int lengthOffset = IntPtr.Size * 2, nameOffset = lengthOffset + 4;
         // The 2 extra bytes leave a zero UTF-16 terminator after the name.
-        int total = hardLink + bytes.Length + 2;
+        int total = nameOffset + bytes.Length + 2;
         IntPtr info = Marshal.AllocHGlobal(total);
         try
         {
             // Zeroing the buffer leaves ReplaceIfExists false and the root handle null. A rename
             // onto an existing name therefore fails instead of overwriting it.
             Marshal.Copy(new byte[total], 0, info, total);
-            Marshal.WriteInt32(info, pointer, bytes.Length);
-            Marshal.Copy(bytes, 0, IntPtr.Add(info, hardLink), bytes.Length);
+            Marshal.WriteInt32(info, lengthOffset, bytes.Length);
+            Marshal.Copy(bytes, 0, IntPtr.Add(info, nameOffset), bytes.Length);
             // Class 3 is FileRenameInfo. It renames the file behind the open handle, not whatever
             // the path names now.
             if (!SetFileInformationByHandle(handle, 3, info, (uint) total))
@@ -194,5 +195,5 @@ internal static class FramePowerPublicShortcuts
         string helper = Path.GetDirectoryName(typeof(FramePowerPublicShortcuts).Assembly.Location);
         return Adjust(folder, priorTarget, destination, helper, args[0] == "--public-remove") ? 0 : 3;
     }
-    struct Info { public uint Attr, CreatedLow, CreatedHigh, AccessLow, AccessHigh, WriteLow, WriteHigh, Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow; }
+    struct Info { public FileAttributes Attr; public uint CreatedLow, CreatedHigh, AccessLow, AccessHigh, WriteLow, WriteHigh, Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow; }
 }
