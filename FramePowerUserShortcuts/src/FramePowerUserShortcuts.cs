@@ -341,8 +341,8 @@ internal static class FramePowerUserShortcuts
                     if (prepareReplacement != null) prepareReplacement();
                     // FileDispositionInfo with 1 marks the file for deletion when this handle
                     // closes, at the end of the using block.
-                    byte deleteOnlyHandle = 1;
-                    if (!SetFileInformationByHandle(handle, 4, ref deleteOnlyHandle, 1))
+                    byte delete = 1;
+                    if (!SetFileInformationByHandle(handle, 4, ref delete, 1))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     return true;
                 }
