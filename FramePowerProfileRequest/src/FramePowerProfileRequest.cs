@@ -115,7 +115,7 @@ internal static class FramePowerProfileRequest {
     if (!String.Equals(full, directory, StringComparison.OrdinalIgnoreCase) ||
         full.TrimEnd('\\').Length <=
         Path.GetPathRoot(full).TrimEnd('\\').Length)
-      throw new System.IO.InvalidDataException("Expected an absolute profile folder");
+      throw new InvalidDataException("Expected an absolute profile folder");
     string path = Path.Combine(runtime, "teltabex-profile-transfer.json");
     string id = Guid.NewGuid().ToString("D");
     string temp = Path.Combine(runtime, ".teltabex-profile-" + id + ".tmp");
