@@ -222,15 +222,15 @@ namespace TeltaBex.Sensors
                         command_rate = 1U + ((config >> 10) & 1)
                     });
                 }
-            initialization["dram_status"] = slots.Count == 0 ? "no_active_channel" : "read";
+                initialization["dram_status"] = slots.Count == 0 ? "no_active_channel" : "read";
                 if (slots.Count == 0) return null;
-            return new
-            {
-                schema = "vermeer_ddr4_v1",
-                hardware_id = "/amdcpu/0",
-                slots = slots,
-                qpc_s = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency
-            };
+                return new
+                {
+                    schema = "vermeer_ddr4_v1",
+                    hardware_id = "/amdcpu/0",
+                    slots = slots,
+                    qpc_s = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency
+                };
             }
             catch (Exception) { initialization["dram_status"] = "read_unavailable"; return null; }
             finally { if (locked) pciMutex.ReleaseMutex(); }
