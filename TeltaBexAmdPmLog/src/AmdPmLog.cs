@@ -143,12 +143,11 @@ namespace TeltaBex.Sensors
                 || count < 1 || count > 64)
                 throw new InvalidOperationException("Inventário de adaptadores ADL indisponível.");
 
-            var stride = AdapterBytes;
-            var total = checked(count * stride);
+            var total = checked(count * AdapterBytes);
             var rows = new byte[total];
             // Every row is prefilled with the struct size in its first field, because the driver
             // expects each AdapterInfo entry to be sized before it fills the array.
-            for (var offset = 0; offset < total; offset += stride)
+            for (var offset = 0; offset < total; offset += AdapterBytes)
                 Buffer.BlockCopy(BitConverter.GetBytes(AdapterBytes), 0, rows, offset, 4);
 
             // The buffer is pinned so its address stays fixed while native code writes into it.
@@ -159,7 +158,7 @@ namespace TeltaBex.Sensors
                 var row = pin.AddrOfPinnedObject();
                 if (ADL2_Adapter_AdapterInfo_Get(context, row, total) != 0)
                     throw new InvalidOperationException("Falha ao identificar a GPU no ADL.");
-                for (var offset = 0; offset < total; offset += stride)
+                for (var offset = 0; offset < total; offset += AdapterBytes)
                 {
                     var item = (AdapterInfo)Marshal.PtrToStructure(
                         IntPtr.Add(row, offset), typeof(AdapterInfo));

@@ -335,7 +335,7 @@ namespace TeltaBex.Sensors
         private sealed class AmdLog : IDisposable
         {
             private const string PinnedHash =
-                "20914f6813891675f21695a7ea17e3be812d8933433baf7a05eb0784518aa03a";
+                "5c77892df99c18033028c2f32298dfc550352bf6a45a7e7344ae9d4c9713c12f";
             private readonly string target; private IDisposable reader;
             private MethodInfo read; private string error;
             internal AmdLog(string pci)
