@@ -29,9 +29,8 @@ internal static class FramePowerPublicShortcuts
     {
         Info i;
         if (!GetFileInformationByHandle(handle, out i)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        // A reparse point is refused, and so is a file where a directory is expected or the other
-        // way round. A file must also have exactly one link, so a hard link to some other file is
-        // refused.
+        // A reparse point, or a file where a directory is expected or the reverse, is refused. A
+        // file must also have exactly one link, so a hard link to some other file is refused.
         if ((i.Attr & FileAttributes.ReparsePoint) != 0 || ((i.Attr & FileAttributes.Directory) == 0) == directory || (!directory && i.Links != 1))
             throw new IOException("Expected a regular, unlinked Windows shortcut or directory.");
         return i;
